@@ -306,7 +306,7 @@ static class Setup
     {
         MakeFolder(dir, log);
         log("install into " + Path.GetFullPath(dir) + " from " + Installer.Cdn);
-        return CdnSync.Sync(Installer.Cdn, dir, progress, cancel, new CdnOptions { Log = log });
+        return CdnSync.Sync(Installer.Cdn, dir, progress, cancel, new CdnOptions { Log = log, SelfPath = Application.ExecutablePath });
     }
 
     /// <summary>launcher.ini, GameSetUp.ini (if the game is new), shortcuts, and the start</summary>
