@@ -109,7 +109,8 @@ static class Installer
         }
         catch { }
         // The default sits on the Windows drive's root; C:\ is used if that root cannot be found.
-        var root = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows));
+        var windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+        var root = windows == "" ? null : Path.GetPathRoot(windows);
         if (string.IsNullOrEmpty(root)) { root = "C:\\"; }
         return Path.Combine(root, "TorriviaConquer");
     }

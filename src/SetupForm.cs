@@ -201,7 +201,7 @@ class SetupForm : Form
         {
             // The path is stored in full, so a relative entry is saved as an absolute one. A
             // registry failure does not stop the install.
-            using (RegistryKey k = Registry.CurrentUser.CreateSubKey(@"Software\InatiumConquer"))
+            using (RegistryKey k = Registry.CurrentUser.CreateSubKey(Installer.RegKey))
                 k.SetValue("InstallDir", Path.GetFullPath(dir));
         }
         catch { }

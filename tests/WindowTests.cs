@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
+using Microsoft.Win32;
 using Xunit;
 
 /// <summary>Needs a display (Xvfb); one class, so its tests never run at once</summary>
@@ -44,6 +45,19 @@ public class WindowTests
             Assert.Equal(cdn.Big, File.ReadAllBytes(Path.Combine(dir, "big.bin")));
             Assert.Equal(cdn.A, File.ReadAllBytes(Path.Combine(dir, "data", "a.dat")));
             Assert.True(File.Exists(Path.Combine(dir, "launcher.ini")));
+        }
+    }
+
+    [Fact]
+    public void TheLastInstallFolderIsOfferedNextTime()
+    {
+        Registry.CurrentUser.DeleteSubKeyTree(Installer.RegKey, false);
+        Assert.EndsWith("TorriviaConquer", Installer.DefaultFolder());
+        using (var cdn = new TestCdn())
+        {
+            var dir = TestCdn.Temp();
+            WindowInstall(cdn, dir);
+            Assert.Equal(Path.GetFullPath(dir), Installer.DefaultFolder());
         }
     }
 }
