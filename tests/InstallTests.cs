@@ -5,7 +5,7 @@ using Xunit;
 public class InstallTests
 {
     /// <summary>Runs setup.exe as its users run it here: under Mono, MONO_IOMAP=all from the environment</summary>
-    static int Setup(params string[] args)
+    static int RunSetup(params string[] args)
     {
         var psi = new ProcessStartInfo("mono", "\"" + typeof(SetupForm).Assembly.Location + "\" " + string.Join(" ", args)) { UseShellExecute = false, RedirectStandardError = true };
         using (var p = Process.Start(psi))
@@ -23,7 +23,7 @@ public class InstallTests
         {
             var dir = TestCdn.Temp();
             var log = dir + ".log";
-            Assert.Equal(0, Setup("/silent", "/cdn", cdn.Url, "/dir", dir, "/log", log, "/nostart", "/noshortcut"));
+            Assert.Equal(0, RunSetup("/silent", "/cdn", cdn.Url, "/dir", dir, "/log", log, "/nostart", "/noshortcut"));
             Assert.Equal(cdn.A, File.ReadAllBytes(Path.Combine(dir, "data", "a.dat")));
             Assert.Equal(cdn.Big, File.ReadAllBytes(Path.Combine(dir, "big.bin")));
             Assert.Contains("CdnUrl=" + cdn.Url, File.ReadAllText(Path.Combine(dir, "launcher.ini")));
@@ -37,8 +37,21 @@ public class InstallTests
     public void BadArgumentsGiveTheirExitCodes()
     {
         var dir = TestCdn.Temp();
-        Assert.Equal(3, Setup("/silent", "/cdn", "ftp://cdn.example/", "/dir", dir));
+        Assert.Equal(3, RunSetup("/silent", "/cdn", "ftp://cdn.example/", "/dir", dir));
         Assert.False(Directory.Exists(dir));
-        Assert.Equal(2, Setup("/silent", "/cdn", "http://127.0.0.1:1/", "/dir", "/"));
+        Assert.Equal(2, RunSetup("/silent", "/cdn", "http://127.0.0.1:1/", "/dir", "/"));
+    }
+
+    [Fact]
+    public void FinishKeepsTheUsersSettingsAndPrefersIxnotro()
+    {
+        var dir = TestCdn.Temp();
+        Directory.CreateDirectory(dir);
+        File.WriteAllText(Path.Combine(dir, "launcher.ini"), "mine");
+        var r = new CdnResult { Launcher = "bin/Game.exe" };
+        Assert.Equal(Path.Combine(dir, "bin\\Game.exe"), Setup.Finish(dir, r, true, true, s => { }));
+        Assert.Equal("mine", File.ReadAllText(Path.Combine(dir, "launcher.ini")));
+        File.WriteAllText(Path.Combine(dir, "Ixnotro.exe"), "");
+        Assert.Equal(Path.Combine(dir, "Ixnotro.exe"), Setup.Finish(dir, r, true, true, s => { }));
     }
 }

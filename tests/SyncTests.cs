@@ -80,4 +80,21 @@ public class SyncTests
             Assert.False(File.Exists(Path.Combine(dir, "big.bin")));
         }
     }
+
+    [Fact]
+    public void AFileThatStaysInUseIsCountedAndNotOk()
+    {
+        using (var cdn = new TestCdn())
+        {
+            var dir = TestCdn.Temp();
+            // Mono keeps no file locks, but a folder in the file's place makes the move fail the same way.
+            Directory.CreateDirectory(Path.Combine(dir, "big.bin", "x"));
+            var r = Sync(cdn, dir, new CdnOptions { InUseRetries = 1, InUseWaitMs = 1 });
+            Assert.False(r.Ok);
+            Assert.Equal(1, r.InUse);
+            Assert.Equal(2, r.Downloaded);
+            Assert.Contains("in use", r.Error);
+            Assert.True(File.Exists(Path.Combine(dir, "log", "cdn-parts", "big.bin")));
+        }
+    }
 }
