@@ -30,6 +30,9 @@ static class CdnSync
 
     static string FileUrl(string cdn, string path) { return (cdn.EndsWith("/") ? cdn : cdn + "/") + path; }
 
+    /// <summary>Where a manifest file lives below folder, its '/' turned into Windows separators</summary>
+    static string Local(string folder, CdnFile f) { return Path.Combine(folder, f.Path.Replace('/', '\\')); }
+
     static bool Stopped(WaitHandle cancel) { return cancel != null && cancel.WaitOne(0); }
 
     /// <summary>Aborts the request when cancel is set; the caller unregisters it when done</summary>
@@ -87,12 +90,12 @@ static class CdnSync
         foreach (var f in m.Files)
         {
             r.Checked++;
-            var fi = new FileInfo(Path.Combine(dir, f.Path.Replace('/', '\\')));
+            var fi = new FileInfo(Local(dir, f));
             if (fi.Exists && fi.Length == f.Size && (!options.Repair || HashOk(fi.FullName, f.Hash))) { continue; }
             todo.Add(f);
             total += f.Size;
             // What an earlier run left in a part counts as arrived already.
-            var part = new FileInfo(Path.Combine(parts, f.Path.Replace('/', '\\')));
+            var part = new FileInfo(Local(parts, f));
             if (part.Exists) { done += Math.Min(part.Length, f.Size); }
         }
         r.ToDownload = todo.Count;
@@ -143,7 +146,7 @@ static class CdnSync
     /// <summary>One file: download into its part with retries, check it, move it into place</summary>
     static void Fetch(string cdn, string dir, string parts, CdnFile f, CdnOptions o, WaitHandle cancel, Action<long> arrived, CdnResult r, object gate, Action<string> log)
     {
-        var part = Path.Combine(parts, f.Path.Replace('/', '\\'));
+        var part = Local(parts, f);
         for (int attempt = 0; ; attempt++)
         {
             string why;
@@ -160,7 +163,7 @@ static class CdnSync
             // The wait doubles with each try, and a cancel cuts it short.
             if (Wait(cancel, o.RetryBaseMs << attempt)) { return; }
         }
-        var target = Path.Combine(dir, f.Path.Replace('/', '\\'));
+        var target = Local(dir, f);
         Directory.CreateDirectory(Path.GetDirectoryName(target));
         for (int i = 0; ; i++)
         {
