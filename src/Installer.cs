@@ -139,9 +139,7 @@ static class Setup
         }
         // The special-folder lookup reports the folders for this process's bitness, so a 32-bit
         // run sees only the x86 Program Files; these variables cover both views.
-        var px = Environment.GetEnvironmentVariable("ProgramFiles(x86)");
-        var p6 = Environment.GetEnvironmentVariable("ProgramW6432");
-        foreach (var p in new[] { px, p6 })
+        foreach (var p in new[] { Environment.GetEnvironmentVariable("ProgramFiles(x86)"), Environment.GetEnvironmentVariable("ProgramW6432") })
         {
             if (!string.IsNullOrEmpty(p) && full.StartsWith(p.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
             {
@@ -342,10 +340,8 @@ static class Setup
             {
                 var desk = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
                 var prog = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
-                var lnk = Shortcut(desk, dir, exe);
-                log("shortcut: " + lnk);
-                var lnk2 = Shortcut(prog, dir, exe);
-                log("shortcut: " + lnk2);
+                log("shortcut: " + Shortcut(desk, dir, exe));
+                log("shortcut: " + Shortcut(prog, dir, exe));
                 // The marker file is written only after both shortcuts succeed, because any
                 // exception skips it.
                 Directory.CreateDirectory(Path.Combine(dir, "log"));
