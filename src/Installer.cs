@@ -323,11 +323,11 @@ static class Setup
                 + "[Update]\r\n; Where the game's files come from (the CDN).\r\nCdnUrl=" + Installer.Cdn + "\r\n");
             log("wrote launcher.ini");
         }
-        var su = Path.Combine(dir, @"ini\GameSetUp.ini");
-        if (!File.Exists(su))
+        var gameSetUp = Path.Combine(dir, @"ini\GameSetUp.ini");
+        if (!File.Exists(gameSetUp))
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(su));
-            File.WriteAllText(su, "[ScreenMode]\r\nScreenModeRecord=2\r\n[Group]\r\nGroupRecord=0\r\n[Server]\r\nServerRecord=0\r\n[Interface]\r\nInterfaceRecord=0\r\n");
+            Directory.CreateDirectory(Path.GetDirectoryName(gameSetUp));
+            File.WriteAllText(gameSetUp, "[ScreenMode]\r\nScreenModeRecord=2\r\n[Group]\r\nGroupRecord=0\r\n[Server]\r\nServerRecord=0\r\n[Interface]\r\nInterfaceRecord=0\r\n");
             log("wrote ini\\GameSetUp.ini");
         }
         // Ixnotro.exe in the folder wins; otherwise the launcher path the sync reported is used,
@@ -370,18 +370,18 @@ static class Setup
         if (t == null) { return "WScript.Shell missing"; }
         var sh = Activator.CreateInstance(t);
         var link = Path.Combine(where, "Ixnotro.lnk");
-        var link2 = t.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, sh, new object[] { link });
-        var lt = link2.GetType();
+        var shortcut = t.InvokeMember("CreateShortcut", System.Reflection.BindingFlags.InvokeMethod, null, sh, new object[] { link });
+        var lt = shortcut.GetType();
         var ico = Path.Combine(dir, "conquer.ico");
-        lt.InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, link2, new object[] { target });
+        lt.InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, shortcut, new object[] { target });
         // A trailing backslash is trimmed so the shortcut's start folder is stored in its plain
         // form.
-        lt.InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, link2, new object[] { dir.TrimEnd('\\') });
-        lt.InvokeMember("Description", System.Reflection.BindingFlags.SetProperty, null, link2, new object[] { "Torrivia Conquer" });
+        lt.InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, shortcut, new object[] { dir.TrimEnd('\\') });
+        lt.InvokeMember("Description", System.Reflection.BindingFlags.SetProperty, null, shortcut, new object[] { "Torrivia Conquer" });
         // ",0" picks the first icon in the file; without conquer.ico the shortcut keeps the
         // target's own icon.
-        if (File.Exists(ico)) { lt.InvokeMember("IconLocation", System.Reflection.BindingFlags.SetProperty, null, link2, new object[] { ico + ",0" }); }
-        lt.InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, link2, null);
+        if (File.Exists(ico)) { lt.InvokeMember("IconLocation", System.Reflection.BindingFlags.SetProperty, null, shortcut, new object[] { ico + ",0" }); }
+        lt.InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, shortcut, null);
         return link;
     }
 }

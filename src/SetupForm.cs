@@ -42,7 +42,7 @@ class SetupForm : Form
             ForeColor = Gold, Font = new Font("Georgia", 24, FontStyle.Bold), BackColor = Color.Transparent };
         Label sub = new Label { Text = "The game downloads once, then updates itself.", Left = 30, Top = 68, Width = 500,
             ForeColor = Text2, BackColor = Color.Transparent };
-        Label fl = new Label { Text = "Install folder", Left = 30, Top = 108, Width = 300, ForeColor = Text1 };
+        Label folderLabel = new Label { Text = "Install folder", Left = 30, Top = 108, Width = 300, ForeColor = Text1 };
 
         folder = new TextBox { Left = 30, Top = 132, Width = 400, Text = dir, BackColor = Panel2, ForeColor = Text1,
             BorderStyle = BorderStyle.FixedSingle };
@@ -57,7 +57,7 @@ class SetupForm : Form
 
         go = Flat("Install", 380, 274, 150, 36, true);
 
-        Controls.AddRange(new Control[] { title, sub, fl, folder, browse, info, bar, status, go });
+        Controls.AddRange(new Control[] { title, sub, folderLabel, folder, browse, info, bar, status, go });
 
         browse.Click += (s, e) =>
         {
